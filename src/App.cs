@@ -108,10 +108,9 @@ public class App : Application {
     Shot(settings, qu.P());
     var jobs = new RemoteJobsWindow(owner, () => new ExportOptions { Rotate = 270 }, () => 300.0, _ => { }, _ => { });
     jobs.Show();
-    var job = new IncomingJob { From = qu.p() };
     var data = new JobData { Name = qu.Q(), Color = qu.q(), PageW = 200, PageH = 120, Box = new double[] { 10, 10, 190, 110 } };
     data.Shapes.Add(new List<ContourData> { new ContourData { Closed = true, P = new double[] { 10, 110, 100, 10, 190, 110 } } });
-    job.Data = data;
+    var job = new IncomingJob { From = qu.p(), Data = data };
     jobs.Add(job);
     Shot(jobs, qu.R());
     PairingPrompt.Ask(owner, qu.p(), qu.r(), CancellationToken.None);

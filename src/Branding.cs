@@ -14,6 +14,9 @@ namespace SimpleSignman
     // ===================== BRANDING (in-app) =====================
     public static class Branding
     {
+        /// <summary>The folder under the temp path that holds the program's own temp files.</summary>
+        public const string Slug = "SimpleSignman";
+
         /// <summary>
         /// Shared palette for the icon and logo; the values are fixed and go by the names given
         /// here.

@@ -337,20 +337,20 @@ public static class SelfTest
             var seenBytes = Encoding.UTF8.GetBytes(Loc.f("LicSeen", token, seen));
             File.WriteAllBytes(file, System.Security.Cryptography.ProtectedData.Protect(seenBytes, Encoding.UTF8.GetBytes(Loc.s("LicEntropy")),
                 System.Security.Cryptography.DataProtectionScope.CurrentUser));
-            var v = new Licence(Loc.s("CfgSlug"), pub, file, pc, () => at);
-            v.Load();
-            return v.Current != null;
+            var v = new A.b(Loc.s("CfgSlug"), pub, file, pc, () => at);
+            v.d();
+            return v.A != null;
         }
         // Every case is an offset from t, and t is also the last-seen time except in case six.
         var t = new DateTimeOffset(2027, 1, 10, 0, 0, 0, TimeSpan.Zero);
         var tok = Tok(Loc.s("LicTestTPM"), null);
-        var inf = LicenceInfo.Verify(tok, pub);
-        L(Loc.f("T35", inf?.act, inf?.Allows(Loc.s("LicFeature"))));
+        var inf = A.a.A(tok, pub);
+        L(Loc.f("T35", inf?.act, inf?.A(Loc.s("LicFeature"))));
         // Keeps the second dot-separated part of the real token and pairs it with a different
         // payload, so the signature check must reject it.
         var forged = tok.Split('.')[1] is { } mid
             ? Tg(Encoding.UTF8.GetBytes(Loc.s("LicForgedPayload"))) + Loc.s("LicSep") + mid : "";
-        L(Loc.s("T36") + (LicenceInfo.Verify(forged, pub) == null ? Loc.s("LicFail") : Loc.s("LicPass")));
+        L(Loc.s("T36") + (A.a.A(forged, pub) == null ? Loc.s("LicFail") : Loc.s("LicPass")));
         // The cases in order are: same machine a day later; another machine; fifteen days later; a
         // token with an expiry, checked three days later; a day before t; a clock behind the seen
         // time; and five minutes before t.
@@ -363,7 +363,7 @@ public static class SelfTest
         L(Loc.f("LicCase7", Go(tok, Loc.s("LicTestTPM"), t.AddMinutes(-5), t)));
         File.Delete(file);
         // Checks that MachineId is stable across calls and always 64 characters long.
-        L(Loc.s("T37") + (MachineId.Get() == MachineId.Get() && MachineId.Get().Length == 64 ? Loc.s("LicStaffOk") : Loc.s("LicStaffBad")));
+        L(Loc.s("T37") + (A.C.A() == A.C.A() && A.C.A().Length == 64 ? Loc.s("LicStaffOk") : Loc.s("LicStaffBad")));
     }
 
     /// <summary>
