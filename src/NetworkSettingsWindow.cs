@@ -76,20 +76,8 @@ namespace SimpleSignman
     }
 
     // The code the cutter shows, typed here; null when cancelled.
-    private string? AskCode(string name)
-    {
-      var w = new Window { SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize };
-      RemoteUi.Style(w, this, "Pair with " + name, 360);
-      var code = new TextBox { Height = 32, FontSize = 20, Margin = new Thickness(0, 8, 0, 0) };
-      var panel = new StackPanel { Margin = new Thickness(16) };
-      panel.Children.Add(RemoteUi.Text("Type the six-digit code shown on " + name + ":"));
-      panel.Children.Add(code);
-      panel.Children.Add(RemoteUi.Row(RemoteUi.Button("Pair", () => { w.DialogResult = true; }, true),
-                                      RemoteUi.Button("Cancel", w.Close)));
-      w.Content = panel;
-      w.Loaded += (_, _) => code.Focus();
-      return w.ShowDialog() == true ? code.Text : null;
-    }
+    private string? AskCode(string name) =>
+      MainWindow.Ask(this, "Pair with " + name, "Type the six-digit code shown on " + name + ":", "");
 
     private void ShowPaired()
     {
