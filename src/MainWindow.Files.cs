@@ -93,11 +93,17 @@ public partial class MainWindow
             var ext = Path.GetExtension(d.FileName);
             if (settings.Name83 && ext.Length > 4) ext = ext[..4];
             var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // The cutter formats write each layer from the whole design's plan narrowed to that layer,
+            // so every layer file keeps the whole job's origin; a layer the plan does not hold gets none.
+            bool cutter = d.FilterIndex <= 2;
+            var plan = CutPlanner.Plan(doc, o);
             foreach (var layer in doc.Layers.Where(l => l.Visible))
             {
+                var piece = plan.Where(e => e.L == layer).ToList();
+                if (cutter && piece.Count == 0) continue;
                 var one = new Doc { Width = doc.Width, Height = doc.Height };
                 one.Layers.Add(layer);
-                WriteExport(d.FilterIndex, one, Path.Combine(dir, LayerFileName(stem, layer.Name, used) + ext), o);
+                WriteExport(d.FilterIndex, cutter ? doc : one, Path.Combine(dir, LayerFileName(stem, layer.Name, used) + ext), o, piece);
             }
         }
         catch (Exception ex) { ShowProblem(ex.Message); }
@@ -122,10 +128,10 @@ public partial class MainWindow
     }
 
     /// <summary>Writes one export of the file type picked in the dialog (its 1-based filter index).</summary>
-    static void WriteExport(int type, Doc doc, string path, ExportOptions o)
+    static void WriteExport(int type, Doc doc, string path, ExportOptions o, List<(Layer L, List<Contour> C)>? plan = null)
     {
-        // The cutter formats take the same plan as cutting: planned cut layers plus any weed boxes.
-        List<(Layer L, List<Contour> C)> Plan() => CutPlanner.AddWeedBoxes(CutPlanner.Plan(doc, o), o);
+        // The cutter formats take the same plan as cutting (or the given part of it) plus any weed boxes.
+        List<(Layer L, List<Contour> C)> Plan() => CutPlanner.AddWeedBoxes(plan ?? CutPlanner.Plan(doc, o), o);
         if (type == 5) { File.WriteAllBytes(path, CutPlanner.Pdf(doc, o)); return; }
         File.WriteAllText(path, type switch
         {

@@ -177,7 +177,8 @@ public sealed class AppSettings
             }
             return s;
         }
-        catch { return new AppSettings(); }
+        // Settings made fresh by this version are already in the current orientation.
+        catch { return new AppSettings { OrientVersion = 2 }; }
     }
     public void Save()
     {

@@ -47,9 +47,10 @@ sealed class A : Window
             {
                 // Disabled while the server is asked, so a second click sends no second request.
                 IsEnabled = false;
-                await licences.a(account.Text, secret.Password);
+                var result = await licences.a(account.Text, secret.Password);
                 IsEnabled = true;
-                if (licences.E()) { DialogResult = true; return; }
+                // b already checked a good reply's token; a failed request left the server's answer in the status.
+                if (result == B.A && licences.A != null) { DialogResult = true; return; }
                 status.Text = Status(licences);
             }, true),
             RemoteUi.Button("Quit", Close)));
