@@ -1132,7 +1132,6 @@ public sealed class CanvasView : FrameworkElement
         // touched.
         var sb = Geo.BoundsOf(eraseStroke);
         sb.Inflate(rad, rad);
-        BeforeChange?.Invoke();
         bool changed = false;
         // The visible layers are copied to a list before their shape lists are edited.
         foreach (var (_, layer) in VisibleLayers().ToList())
@@ -1147,6 +1146,8 @@ public sealed class CanvasView : FrameworkElement
             // A filled shape is hit when any stroke point lies inside it or within the radius of
             // its outline; only stroke points are tested, not the segments between them.
             var fills = cand.Where(s => !s.HasOpen && eraseStroke.Any(p => s.Contains(p) || s.DistanceTo(p) <= rad)).ToList();
+            // The undo step is taken before the first shape the stroke touches is changed.
+            if (!changed && lines.Count + fills.Count > 0) BeforeChange?.Invoke();
             // Open shapes hit by the stroke are removed whole.
             foreach (var s in lines) layer.Shapes.Remove(s);
             if (lines.Count > 0) changed = true;
@@ -1176,7 +1177,7 @@ public sealed class CanvasView : FrameworkElement
         eraseStroke.Clear();
         // The selection is cleared because erased shapes may have been removed or replaced.
         Selection.Clear();
-        if (changed) Changed?.Invoke(); else Changed?.Invoke();
+        if (changed) Changed?.Invoke();
         SelectionChanged?.Invoke();
     }
 }

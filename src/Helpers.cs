@@ -189,13 +189,13 @@ namespace SimpleSignman
     }
 
     /// <summary>
-    /// Marks every job still in the "offered" state as rejected. The cards stay in the list and
-    /// update through their Changed handlers.
+    /// Marks every job still in the "offered" state as gone, as sending has stopped. The cards stay
+    /// in the list and update through their Changed handlers.
     /// </summary>
     public void Clear()
     {
       foreach (var border in list.Children.OfType<Border>().ToList())
-        if (border.Tag is IncomingJob job && job.State == "offered") job.Set("rejected", "sending stopped");
+        if (border.Tag is IncomingJob job && job.State == "offered") job.Set("gone", "sending stopped");
     }
 
     public void Add(IncomingJob job)

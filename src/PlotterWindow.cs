@@ -293,13 +293,14 @@ public sealed class PlotterWindow : Window
     }
 
     /// <summary>
-    /// Scan always stays enabled, because while busy it works as the Stop button for DoScan. Test
-    /// is disabled so a probe and a scan cannot run together.
+    /// Scan stays enabled while a scan runs, because then it works as the Stop button for DoScan;
+    /// during a probe it is disabled, as Test is during a scan, so a probe and a scan cannot run
+    /// together.
     /// </summary>
     void SetBusy(bool on)
     {
         busy.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
-        scan.IsEnabled = true;
+        scan.IsEnabled = !on || cts != null;
         test.IsEnabled = !on;
     }
 

@@ -342,9 +342,13 @@ public sealed class RemoteServer(RemoteStore store, RemotePeer me) : IDisposable
             ? jobs.Select(j => j is null ? "?J1=empty" : j.Problem()).FirstOrDefault(p => p is not null)
             : "no footnotes";
         // A batch is also refused when it would push the unfinished jobs past 40. Example: with 35
-        // queued, a batch of 6 makes 41 and is refused, while a batch of 5 is taken.
-        problem ??= Volatile.Read(ref queued) + (jobs?.Count ?? 0) > 40
-            ? "queue full" : null;
+        // queued, a batch of 6 makes 41 and is refused, while a batch of 5 is taken. The batch is
+        // counted in the same step as the check, so two batches at once cannot both pass it.
+        if (problem is null && Interlocked.Add(ref queued, jobs!.Count) > 40)
+        {
+            Interlocked.Add(ref queued, -jobs.Count);
+            problem = "queue full";
+        }
         if (problem is not null)
         {
             await Wire.Send(tls, new Msg { T = "refused", Text = "?PnP=" + problem + "." }, stop.Token);
@@ -362,7 +366,6 @@ public sealed class RemoteServer(RemoteStore store, RemotePeer me) : IDisposable
             // Each handler captures its own copy of the index, so it reports its own job.
             var index = i;
             var j = new IncomingJob { Data = jobs[i], From = from };
-            Interlocked.Increment(ref queued);
             // The flag is per job, so a job that is set to a finished state twice decrements the
             // counts only once.
             var counted = true;

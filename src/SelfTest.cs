@@ -220,7 +220,7 @@ public static class SelfTest
             var wopt2 = new ExportOptions { Rotate = 270, Units = 40.0, StartAtPen = true, BoxMargin = 5 };
             var wplan2 = CutPlanner.AddWeedBoxes(CutPlanner.Plan(rd, wopt2, true, [nominal]), wopt2);
             var wt = CutPlanner.Hpgl(rd, wplan2, wopt2);
-            double wide = 0, whigh = 0; long wxMin = 0;
+            double wide = 0, whigh = 0; long wxMin = long.MaxValue;
             foreach (System.Text.RegularExpressions.Match me in System.Text.RegularExpressions.Regex.Matches(wt, "(?:PU|PD|PA)(\\d+),(\\d+)"))
             {
                 long px = long.Parse(me.Groups[1].Value), py = long.Parse(me.Groups[2].Value);
@@ -252,7 +252,7 @@ public static class SelfTest
                 catch (InvalidDataException) { L(Loc.s("T31Ex")); }
                 File.WriteAllText(Path.Combine(feed, Loc.s("VersionJson")), Loc.s("VersionJsonSame"));
                 var none = Task.Run(() => Updater.CheckAsync(feed)).GetAwaiter().GetResult();
-                L(Loc.s("T32") + (none == null ? Loc.s("UpdHasAfterRestore") : Loc.s("UpdNone")));
+                L(Loc.s("T32") + (none == null ? Loc.s("UpdNone") : Loc.s("UpdHasAfterRestore")));
             }
 
             // preview PNG of all layers and the grown text outline, then tiling

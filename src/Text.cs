@@ -99,7 +99,7 @@ public static class Loc
         "T31NoEx" => "T31 wrong checksum accepted",
         "T32" => "T32 same version: ",
         "UpdNone" => "none",
-        "UpdHasAfterRestore" => "no update",
+        "UpdHasAfterRestore" => "update found",
         "T33" => "T33 tiles: {0}",
         "T34" => "T34 remote jobs {0}: {1} of {2} rebuilt alike",
         "T35" => "T35 licence for {0}, feature {1}",

@@ -10,7 +10,7 @@ namespace SimpleSignman
 {
     // Silent installer updater for the private feed. The feed is a plain folder
     // (or URL) holding a small update.json manifest plus the downloaded installer:
-    //   { "version":"1.4.2", "notes":"…", "url":"<installer file/URL>", "sha256":"<optional hex>" }
+    //   { "version":"1.4.2", "notes":"…", "url":"<installer file/URL>", "sha256":"<hex>" }
     // Simple, and trivial for us to publish: copy the new installer +
     // update.json to the share and everyone's app notices. Versions compare as
     // MAJOR.MINOR.BUILD and the build number increases with every release, so
@@ -74,6 +74,9 @@ namespace SimpleSignman
         // Downloads the installer to a temp folder, reporting percent-complete.
         public static async Task<string> DownloadAsync(UpdateInfo i, Action<int> progress)
         {
+            // The installer is run silently, so a manifest that names no checksum is refused.
+            if (string.IsNullOrWhiteSpace(i.Sha256))
+                throw new InvalidDataException("The update manifest gives no checksum for the installer.");
             string dir = Path.Combine(Path.GetTempPath(), "ssg-update");
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, $"SimpleSignman-{i.Version}-setup.exe");

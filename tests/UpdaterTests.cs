@@ -71,10 +71,11 @@ public class UpdaterTests
         File.Delete(file);
     }
 
-    [Theory, InlineData(false), InlineData(true)]
-    public async Task ChecksumMismatchThrowsAndLeavesNoFile(bool overHttp)
+    // A wrong checksum, and a manifest that gives none at all.
+    [Theory, InlineData(false, "00"), InlineData(true, "00"), InlineData(false, "")]
+    public async Task WrongOrMissingChecksumThrowsAndLeavesNoFile(bool overHttp, string sha256)
     {
-        var dir = Feed(Newer, new string('0', 64));
+        var dir = Feed(Newer, sha256);
         var error = await Through(overHttp, dir, async feed =>
             await Record.ExceptionAsync(async () => await Updater.DownloadAsync((await Updater.CheckAsync(feed))!, _ => { })));
         Assert.IsType<InvalidDataException>(error);
