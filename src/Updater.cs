@@ -110,19 +110,16 @@ namespace SimpleSignman
                 progress(100);
             }
 
-            if (!string.IsNullOrWhiteSpace(i.Sha256))
+            string got;
+            await using (Stream fs = File.OpenRead(file))
             {
-                string got;
-                await using (Stream fs = File.OpenRead(file))
-                {
-                    byte[] hash = await SHA256.HashDataAsync(fs);
-                    got = Convert.ToHexString(hash);
-                }
-                if (!got.Equals(i.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                {
-                    File.Delete(file);
-                    throw new InvalidDataException("Downloaded installer checksum did not match the feed.");
-                }
+                byte[] hash = await SHA256.HashDataAsync(fs);
+                got = Convert.ToHexString(hash);
+            }
+            if (!got.Equals(i.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(file);
+                throw new InvalidDataException("Downloaded installer checksum did not match the feed.");
             }
             return file;
         }
