@@ -13,6 +13,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
+using ka;
 
 namespace SimpleSignman;
 
@@ -23,7 +24,7 @@ public static class CutPlanner
     /// Formats with the invariant culture, so the decimal separator never follows the user's
     /// locale.
     /// </summary>
-    private static string F(double v) => v.ToString(It.Dr(), System.Globalization.CultureInfo.InvariantCulture);
+    private static string F(double v) => v.ToString(qu.Dr(), System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Plotter coordinate (Y to the typical GP-GL origin, bottom-left) from screen coordinates.</summary>
     public static Point ToPlotter(Point p, Doc d, ExportOptions o)
@@ -302,34 +303,34 @@ public static class CutPlanner
     {
         // The same origin is used for every layer, so all pens share one coordinate frame.
         var sb = new StringBuilder();
-        sb.Append(It.DS());
+        sb.Append(qu.DS());
         var org = Origin(doc, plan, o);
         string Coord(Point p)
         {
             var pl = ToPlotter(p, doc, o);
             // Offsets from the origin are scaled by o.Units and rounded to whole plotter units.
-            return $"{(long)Math.Round((pl.X - org.X) * o.Units)}{It.@as()}{(long)Math.Round((pl.Y - org.Y) * o.Units)}";
+            return $"{(long)Math.Round((pl.X - org.X) * o.Units)}{qu.@as()}{(long)Math.Round((pl.Y - org.Y) * o.Units)}";
         }
         int cutterPen = 1;
         foreach (var (L, C) in plan)
         {
             // one pen per layer (at most 8)
-            sb.Append($"{It.Ds()}{Math.Min(cutterPen, 8)}{It.DT()}{L.Speed}{It.Dt()}{L.Force}{It.DU()}");
+            sb.Append($"{qu.Ds()}{Math.Min(cutterPen, 8)}{qu.DT()}{L.Speed}{qu.Dt()}{L.Force}{qu.DU()}");
             cutterPen++;
             // A layer is always cut at least once, even when Passes is 0 or negative.
             for (int rep = 0; rep < Math.Max(1, L.Passes); rep++)
                 foreach (var c in C)
                 {
                     if (c.PreMove.HasValue)
-                        sb.Append($"{It.Du()}{Coord(c.PreMove.Value)}{It.DU()}");  // travel (pen up)
-                    sb.Append($"{It.Du()}{Coord(c.Pts[0])}{It.DU()}");             // to the contour start
+                        sb.Append($"{qu.Du()}{Coord(c.PreMove.Value)}{qu.DU()}");  // travel (pen up)
+                    sb.Append($"{qu.Du()}{Coord(c.Pts[0])}{qu.DU()}");             // to the contour start
                     // short segments (≤40 points per command)
                     for (int i = 1; i < c.Pts.Count; i += 40)
-                        sb.Append($"{It.DV()}{string.Join(It.@as(), c.Pts.Skip(i).Take(40).Select(Coord))}{It.DU()}");
-                    sb.Append(It.Dv());
+                        sb.Append($"{qu.DV()}{string.Join(qu.@as(), c.Pts.Skip(i).Take(40).Select(Coord))}{qu.DU()}");
+                    sb.Append(qu.Dv());
                 }
         }
-        sb.Append(It.DW());
+        sb.Append(qu.DW());
         return sb.ToString();
     }
 
@@ -340,30 +341,30 @@ public static class CutPlanner
         // Every GP-GL command below ends with this ETX character (code 3).
         char Etx = (char)3;
         sb.Append('\x1b').Append('\x04');
-        sb.Append($"{It.Dw()}{Etx}");
+        sb.Append($"{qu.Dw()}{Etx}");
         var org = Origin(doc, plan, o);
         string Coord(Point p)
         {
             var pl = ToPlotter(p, doc, o);
             // Multiplying by 20 turns millimetres into 0.05 mm steps, so 12.34 mm becomes 247.
-            return $"{(long)Math.Round((pl.X - org.X) * 20)}{It.@as()}{(long)Math.Round((pl.Y - org.Y) * 20)}";
+            return $"{(long)Math.Round((pl.X - org.X) * 20)}{qu.@as()}{(long)Math.Round((pl.Y - org.Y) * 20)}";
         }
         foreach (var (L, C) in plan)
         {
             // Speed is divided by 3 and clamped to 1–10, so 45 gives 10. Force is divided by 10
             // and clamped to 1–33, so 250 gives 25.
-            sb.Append($"{It.DX()}{Math.Clamp(L.Speed / 3, 1, 10)}{It.Dx()}{Etx}{It.DY()}{Math.Clamp(L.Force / 10, 1, 33)}{It.Dx()}{Etx}");
+            sb.Append($"{qu.DX()}{Math.Clamp(L.Speed / 3, 1, 10)}{qu.Dx()}{Etx}{qu.DY()}{Math.Clamp(L.Force / 10, 1, 33)}{qu.Dx()}{Etx}");
             for (int rep = 0; rep < Math.Max(1, L.Passes); rep++)
                 foreach (var c in C)
                 {
-                    if (c.PreMove.HasValue) sb.Append($"{It.Dy()}{Coord(c.PreMove.Value)}{Etx}");
-                    sb.Append($"{It.Dy()}{Coord(c.Pts[0])}{Etx}");
+                    if (c.PreMove.HasValue) sb.Append($"{qu.Dy()}{Coord(c.PreMove.Value)}{Etx}");
+                    sb.Append($"{qu.Dy()}{Coord(c.Pts[0])}{Etx}");
                     // long contours split into chunks of 40 points
                     for (int i = 1; i < c.Pts.Count; i += 40)
-                        sb.Append($"{It.DZ()}{string.Join(It.@as(), c.Pts.Skip(i).Take(40).Select(Coord))}{Etx}");
+                        sb.Append($"{qu.DZ()}{string.Join(qu.@as(), c.Pts.Skip(i).Take(40).Select(Coord))}{Etx}");
                 }
         }
-        sb.Append($"{It.Dz()}{Etx}");
+        sb.Append($"{qu.Dz()}{Etx}");
         return sb.ToString();
     }
 
@@ -373,18 +374,18 @@ public static class CutPlanner
     {
         // Numbers are formatted with the invariant culture, so DXF values never take a locale
         // comma.
-        static string N(double v) => v.ToString(It.EH(), CultureInfo.InvariantCulture);
+        static string N(double v) => v.ToString(qu.EH(), CultureInfo.InvariantCulture);
         var sb = new StringBuilder();
         // Each DXF item is a group code line followed by a value line.
         void G(int code, string val) { sb.Append(code).Append('\n').Append(val).Append('\n'); }
         // HEADER
-        G(0, It.dA()); G(2, It.da());
-            G(9, It.dB()); G(1, It.db());
-            G(9, It.dC()); G(70, It.dc());
-        G(0, It.dD());
+        G(0, qu.dA()); G(2, qu.da());
+            G(9, qu.dB()); G(1, qu.db());
+            G(9, qu.dC()); G(70, qu.dc());
+        G(0, qu.dD());
         // TABLES — LAYER
-        G(0, It.dA()); G(2, It.dd());
-        G(0, It.dE()); G(2, It.de());
+        G(0, qu.dA()); G(2, qu.dd());
+        G(0, qu.dE()); G(2, qu.de());
         // Every layer is declared, hidden ones included, so lnames[li] stays aligned with
         // doc.Layers[li] in the entity section.
         G(70, doc.Layers.Count.ToString());
@@ -394,14 +395,14 @@ public static class CutPlanner
         {
             var nm = DxfName(L.Name, lnames);
             lnames.Add(nm);
-            G(0, It.de()); G(2, nm); G(70, It.i());
+            G(0, qu.de()); G(2, nm); G(70, qu.i());
             // Colour numbers cycle 2,3,4,5,6,7,1,2… as col counts up from 1.
-            G(62, ((col++ % 7) + 1).ToString()); G(6, It.dF());
+            G(62, ((col++ % 7) + 1).ToString()); G(6, qu.dF());
         }
-        G(0, It.df());
-        G(0, It.dD());
+        G(0, qu.df());
+        G(0, qu.dD());
         // ENTITIES
-        G(0, It.dA()); G(2, It.dG());
+        G(0, qu.dA()); G(2, qu.dG());
         for (int li = 0; li < doc.Layers.Count; li++)
         {
             var L = doc.Layers[li];
@@ -410,21 +411,21 @@ public static class CutPlanner
                 foreach (var c in s.Contours)
                 {
                     if (c.Pts.Count < 2) continue;
-                    G(0, It.dg()); G(8, lnames[li]); G(66, It.dH());
-                    G(70, c.Closed ? It.dH() : It.i());
+                    G(0, qu.dg()); G(8, lnames[li]); G(66, qu.dH());
+                    G(70, c.Closed ? qu.dH() : qu.i());
                     foreach (var p in c.Pts)
                     {
                         var px = o.Mirror ? doc.Width - p.X : p.X;
-                        G(0, It.dh()); G(8, lnames[li]);
+                        G(0, qu.dh()); G(8, lnames[li]);
                         // The Y value is flipped against the document height, and the Z value is
                         // written as a constant.
-                        G(10, N(px)); G(20, N(doc.Height - p.Y)); G(30, It.i());
+                        G(10, N(px)); G(20, N(doc.Height - p.Y)); G(30, qu.i());
                     }
-                    G(0, It.dI()); G(8, lnames[li]);
+                    G(0, qu.dI()); G(8, lnames[li]);
                 }
         }
-        G(0, It.dD());
-        G(0, It.di());
+        G(0, qu.dD());
+        G(0, qu.di());
         return sb.ToString();
     }
 
@@ -432,24 +433,24 @@ public static class CutPlanner
     {
         // Every character that is not a letter or digit becomes '_', so "Cut 1" becomes "Cut_1".
         var clean = new string(n.Select(ch => char.IsLetterOrDigit(ch) ? ch : '_').ToArray());
-        if (clean.Length == 0) clean = It.dJ();
+        if (clean.Length == 0) clean = qu.dJ();
         var b = clean; int k = 2;
-        while (used.Contains(b)) b = $"{clean}{It.dj()}{k++}";
+        while (used.Contains(b)) b = $"{clean}{qu.dj()}{k++}";
         return b;
     }
     public static string Svg(Doc doc, ExportOptions o, bool onlyCutLayers = false)
     {
-        static string N(double v) => v.ToString(It.Dr(), CultureInfo.InvariantCulture);
+        static string N(double v) => v.ToString(qu.Dr(), CultureInfo.InvariantCulture);
         var sb = new StringBuilder();
-        sb.Append(It.dK()).Append(N(doc.Width)).Append(It.dk()).Append(N(doc.Height))
-          .Append(It.dL()).Append(N(doc.Width)).Append(It.W()).Append(N(doc.Height)).Append(It.dl());
+        sb.Append(qu.dK()).Append(N(doc.Width)).Append(qu.dk()).Append(N(doc.Height))
+          .Append(qu.dL()).Append(N(doc.Width)).Append(qu.W()).Append(N(doc.Height)).Append(qu.dl());
         foreach (var L in doc.Layers)
         {
             if (!L.Visible) continue;
             if (onlyCutLayers && !L.Cut) continue;
             // The layer name is escaped with SecurityElement.Escape, so markup characters in it
             // stay inside the attribute.
-            sb.Append(It.dM()).Append(System.Security.SecurityElement.Escape(L.Name)).Append(It.dm()).Append(Palette.Hex(L.Color)).Append(It.dN());
+            sb.Append(qu.dM()).Append(System.Security.SecurityElement.Escape(L.Name)).Append(qu.dm()).Append(Palette.Hex(L.Color)).Append(qu.dN());
             foreach (var s in L.Shapes)
             {
                 var d = new System.Text.StringBuilder();
@@ -463,27 +464,27 @@ public static class CutPlanner
                         // Y is written unflipped because SVG, like the screen, grows downward.
                         // Only the mirror is applied.
                         var px = o.Mirror ? doc.Width - c.Pts[i].X : c.Pts[i].X;
-                        d.Append(i == 0 ? It.Dy() : It.dJ()).Append(N(px)).Append(' ').Append(N(c.Pts[i].Y)).Append(' ');
+                        d.Append(i == 0 ? qu.Dy() : qu.dJ()).Append(N(px)).Append(' ').Append(N(c.Pts[i].Y)).Append(' ');
                     }
-                    if (c.Closed) d.Append(It.dn());
+                    if (c.Closed) d.Append(qu.dn());
                 }
                 // A shape with any open contour gets the layer colour written after its path data.
                 // Shapes made only of closed contours end differently.
                 if (open)
-                    sb.Append(It.dO()).Append(d).Append(It.@do()).Append(Palette.Hex(L.Color)).Append(It.dP());
+                    sb.Append(qu.dO()).Append(d).Append(qu.@do()).Append(Palette.Hex(L.Color)).Append(qu.dP());
                 else
-                    sb.Append(It.dO()).Append(d).Append(It.dp());
+                    sb.Append(qu.dO()).Append(d).Append(qu.dp());
             }
-            sb.Append(It.dQ());
+            sb.Append(qu.dQ());
         }
-        sb.Append(It.dq());
+        sb.Append(qu.dq());
         return sb.ToString();
     }
 
     /// <summary>Pure-ASCII PDF (vector, mm -> pt), Y flipped.</summary>
     public static byte[] Pdf(Doc doc, ExportOptions o)
     {
-        static string N(double v) => v.ToString(It.Dr(), CultureInfo.InvariantCulture);
+        static string N(double v) => v.ToString(qu.Dr(), CultureInfo.InvariantCulture);
         // Points per millimetre, about 2.8346, so 100 mm becomes 283.46 pt.
         double pt = 72.0 / 25.4;
         // content: fills per layer
@@ -493,8 +494,8 @@ public static class CutPlanner
             if (!L.Visible) continue;
             // Both lines write the same layer colour, each followed by a different operator
             // string.
-            content.Append(N(L.Color.R / 255.0)).Append(It.W()).Append(N(L.Color.G / 255.0)).Append(It.W()).Append(N(L.Color.B / 255.0)).Append(It.dR());
-            content.Append(N(L.Color.R / 255.0)).Append(It.W()).Append(N(L.Color.G / 255.0)).Append(It.W()).Append(N(L.Color.B / 255.0)).Append(It.dr());
+            content.Append(N(L.Color.R / 255.0)).Append(qu.W()).Append(N(L.Color.G / 255.0)).Append(qu.W()).Append(N(L.Color.B / 255.0)).Append(qu.dR());
+            content.Append(N(L.Color.R / 255.0)).Append(qu.W()).Append(N(L.Color.G / 255.0)).Append(qu.W()).Append(N(L.Color.B / 255.0)).Append(qu.dr());
             foreach (var s in L.Shapes)
             {
                 bool open = s.HasOpen;
@@ -507,12 +508,12 @@ public static class CutPlanner
                         // PDF Y grows upward, so screen Y is flipped against the document height
                         // before scaling.
                         double py = (doc.Height - c.Pts[i].Y) * pt;
-                        content.Append(N(px)).Append(It.W()).Append(N(py)).Append(It.W()).Append(i == 0 ? It.ds() : It.dS()).Append(It.am());
+                        content.Append(N(px)).Append(qu.W()).Append(N(py)).Append(qu.W()).Append(i == 0 ? qu.ds() : qu.dS()).Append(qu.am());
                     }
-                    if (c.Closed) content.Append(It.dT());
+                    if (c.Closed) content.Append(qu.dT());
                 }
                 // The ending for each shape is chosen by HasOpen, just as in Svg and Eps.
-                content.Append(open ? It.dU() : It.dt());
+                content.Append(open ? qu.dU() : qu.dt());
             }
         }
         string cs = content.ToString();
@@ -520,19 +521,19 @@ public static class CutPlanner
         var offsets = new List<int>();
         // Records the object's start position before writing it. Objects are numbered 1, 2, 3… in
         // call order, because the count is read after the Add.
-        void Obj(string content) { offsets.Add(sb.Length); sb.Append(offsets.Count).Append(It.Eh()).Append(content).Append(It.EI()); }
-        sb.Append(It.du());
-        Obj(It.dV());
-        Obj(It.dv());
-        Obj($"{It.dW()}{N(doc.Width * pt)}{It.W()}{N(doc.Height * pt)}{It.dw()}");
+        void Obj(string content) { offsets.Add(sb.Length); sb.Append(offsets.Count).Append(qu.Eh()).Append(content).Append(qu.EI()); }
+        sb.Append(qu.du());
+        Obj(qu.dV());
+        Obj(qu.dv());
+        Obj($"{qu.dW()}{N(doc.Width * pt)}{qu.W()}{N(doc.Height * pt)}{qu.dw()}");
         // cs.Length is used as the stream length. This matches the byte count only because the
         // text is encoded as ASCII, one byte per character.
-        Obj($"{It.dX()}{cs.Length}{It.dx()}{cs}{It.dY()}");
+        Obj($"{qu.dX()}{cs.Length}{qu.dx()}{cs}{qu.dY()}");
         int xref = sb.Length;
         // The entry count is one more than the object count, leaving room for entry 0.
-        sb.Append(It.dy()).Append(offsets.Count + 1).Append(It.dZ());
-        foreach (var off in offsets) sb.Append(off.ToString(It.dz()) + It.EA());
-        sb.Append($"{It.Ea()}{offsets.Count + 1}{It.EB()}{xref}{It.Eb()}");
+        sb.Append(qu.dy()).Append(offsets.Count + 1).Append(qu.dZ());
+        foreach (var off in offsets) sb.Append(off.ToString(qu.dz()) + qu.EA());
+        sb.Append($"{qu.Ea()}{offsets.Count + 1}{qu.EB()}{xref}{qu.Eb()}");
         // ASCII encoding keeps character positions equal to byte positions, which the recorded
         // xref offsets depend on.
         return Encoding.ASCII.GetBytes(sb.ToString());
@@ -541,19 +542,19 @@ public static class CutPlanner
     /// <summary>EPS (vector PostScript, mm -> pt), Y flipped.</summary>
     public static string Eps(Doc doc, ExportOptions o)
     {
-        static string N(double v) => v.ToString(It.Dr(), CultureInfo.InvariantCulture);
+        static string N(double v) => v.ToString(qu.Dr(), CultureInfo.InvariantCulture);
         double pt = 72.0 / 25.4;
         var sb = new StringBuilder();
         // The size in points is rounded up to whole integers, so 100×50 mm gives 284×142.
-        sb.Append(It.EC()).Append((int)Math.Ceiling(doc.Width * pt)).Append(It.W()).Append((int)Math.Ceiling(doc.Height * pt)).Append(It.Ec());
+        sb.Append(qu.EC()).Append((int)Math.Ceiling(doc.Width * pt)).Append(qu.W()).Append((int)Math.Ceiling(doc.Height * pt)).Append(qu.Ec());
         foreach (var L in doc.Layers)
         {
             if (!L.Visible) continue;
             // The layer colour is written once per layer and applies to all of its shapes.
-            sb.Append(N(L.Color.R / 255.0)).Append(It.W()).Append(N(L.Color.G / 255.0)).Append(It.W()).Append(N(L.Color.B / 255.0)).Append(It.ED());
+            sb.Append(N(L.Color.R / 255.0)).Append(qu.W()).Append(N(L.Color.G / 255.0)).Append(qu.W()).Append(N(L.Color.B / 255.0)).Append(qu.ED());
             foreach (var s in L.Shapes)
             {
-                sb.Append(It.Ed());
+                sb.Append(qu.Ed());
                 foreach (var c in s.Contours)
                 {
                     if (c.Pts.Count < 2) continue;
@@ -561,14 +562,14 @@ public static class CutPlanner
                     {
                         double px = (o.Mirror ? doc.Width - c.Pts[i].X : c.Pts[i].X) * pt;
                         double py = (doc.Height - c.Pts[i].Y) * pt;
-                        sb.Append(N(px)).Append(It.W()).Append(N(py)).Append(It.W()).Append(i == 0 ? It.Ee() : It.EE()).Append(It.am());
+                        sb.Append(N(px)).Append(qu.W()).Append(N(py)).Append(qu.W()).Append(i == 0 ? qu.Ee() : qu.EE()).Append(qu.am());
                     }
-                    if (c.Closed) sb.Append(It.EF());
+                    if (c.Closed) sb.Append(qu.EF());
                 }
-                sb.Append(s.HasOpen ? It.EG() : It.Ef());
+                sb.Append(s.HasOpen ? qu.EG() : qu.Ef());
             }
         }
-        sb.Append(It.Eg());
+        sb.Append(qu.Eg());
         return sb.ToString();
     }
 

@@ -13,6 +13,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml.Linq;
+using ka;
 
 namespace SimpleSignman;
 
@@ -47,22 +48,22 @@ public static class Importers
             var c = rawCmd.Trim();
             if (c.Length < 2) continue;
             var op = c[..2].ToUpperInvariant();
-            var args = Regex.Matches(c[2..], KaInit.Ei()).Select(m => D(m.Value)).ToList();
+            var args = Regex.Matches(c[2..], qu.Ei()).Select(m => D(m.Value)).ToList();
 
-            if (op == KaInit.Ds())
+            if (op == qu.Ds())
             {
                 // The cast truncates, so 2.7 selects pen 2, and clearing cur keeps the new pen
                 // from extending the old pen's stroke.
                 if (args.Count > 0) pen = (int)args[0];
                 cur = null; // select pen
             }
-            else if (op == KaInit.Du() || op == KaInit.DV() || op == KaInit.EJ())
+            else if (op == qu.Du() || op == qu.DV() || op == qu.EJ())
             {
                 // The first of these commands lifts the pen and ends the stroke, the second lowers
                 // it, and the third moves in the current state; arguments are taken as x,y pairs
                 // and an unpaired last number is ignored.
-                if (op == KaInit.Du()) { pd = false; cur = null; }
-                if (op == KaInit.DV()) pd = true;
+                if (op == qu.Du()) { pd = false; cur = null; }
+                if (op == qu.DV()) pd = true;
                 for (int i = 0; i + 1 < args.Count; i += 2)
                 {
                     // With 40 units per mm the pair 400,800 becomes (10, 20).
@@ -91,7 +92,7 @@ public static class Importers
         foreach (var g in strokes.GroupBy(p => p.pen))
         {
             // Pen 2 takes swatch index 6, wrapped by the swatch count.
-            var ly = new Layer { Name = $"{KaInit.Ej()}{g.Key}", Color = Palette.Swatches[g.Key * 3 % Palette.Swatches.Length] };
+            var ly = new Layer { Name = $"{qu.Ej()}{g.Key}", Color = Palette.Swatches[g.Key * 3 % Palette.Swatches.Length] };
             var closedOnes = new List<Contour>();
             foreach (var (_, pts0) in g)
             {
@@ -120,16 +121,16 @@ public static class Importers
         // Equals 25.4 / 96.
         double mmPerUnit = 0.26458333333333334; // 1 unit = 1 px if no scale info
         double vbW = 0, vbH = 0;
-        var vb = root.Attribute(KaInit.EK())?.Value;
+        var vb = root.Attribute(qu.EK())?.Value;
         if (vb != null)
         {
             // Only a viewBox of exactly four numbers counts; its third and fourth give the
             // user-space size.
-            var n = Regex.Matches(vb, KaInit.Ei()).Select(m => D(m.Value)).ToArray();
+            var n = Regex.Matches(vb, qu.Ei()).Select(m => D(m.Value)).ToArray();
             if (n.Length == 4) { vbW = n[2]; vbH = n[3]; }
         }
-        double? wPx = ParseLen(root.Attribute(KaInit.Ek())?.Value);
-        double? hPx = ParseLen(root.Attribute(KaInit.EL())?.Value);
+        double? wPx = ParseLen(root.Attribute(qu.Ek())?.Value);
+        double? hPx = ParseLen(root.Attribute(qu.EL())?.Value);
         // ParseLen already returns millimetres, so a 210 mm width over a viewBox 840 wide gives
         // 0.25 mm per unit.
         if (vbW > 0 && wPx != null) mmPerUnit = wPx.Value / vbW; // SVG user units → mm
@@ -149,27 +150,27 @@ public static class Importers
             Geometry? geo = null;
             try
             {
-                if (t == KaInit.El()) geo = Geometry.Parse(el.Attribute(KaInit.EP())?.Value ?? KaInit.k());
-                else if (t == KaInit.EM()) geo = new RectangleGeometry(new Rect(A(el, KaInit.J()), A(el, KaInit.Ep()), A(el, KaInit.Ek()), A(el, KaInit.EL())));
-                else if (t == KaInit.EN()) geo = new EllipseGeometry(new Point(A(el, KaInit.EQ()), A(el, KaInit.Eq())), A(el, KaInit.ER()), A(el, KaInit.ER()));
-                else if (t == KaInit.En()) geo = new EllipseGeometry(new Point(A(el, KaInit.EQ()), A(el, KaInit.Eq())), A(el, KaInit.Er()), A(el, KaInit.ES()));
-                else if (t == KaInit.Eo() || t == KaInit.EO())
+                if (t == qu.El()) geo = Geometry.Parse(el.Attribute(qu.EP())?.Value ?? qu.k());
+                else if (t == qu.EM()) geo = new RectangleGeometry(new Rect(A(el, qu.J()), A(el, qu.Ep()), A(el, qu.Ek()), A(el, qu.EL())));
+                else if (t == qu.EN()) geo = new EllipseGeometry(new Point(A(el, qu.EQ()), A(el, qu.Eq())), A(el, qu.ER()), A(el, qu.ER()));
+                else if (t == qu.En()) geo = new EllipseGeometry(new Point(A(el, qu.EQ()), A(el, qu.Eq())), A(el, qu.Er()), A(el, qu.ES()));
+                else if (t == qu.Eo() || t == qu.EO())
                 {
                     // The figure is closed only for the second of the two element names.
-                    var nums = Regex.Matches(el.Attribute(KaInit.Es())?.Value ?? KaInit.k(), KaInit.Ei()).Select(m => D(m.Value)).ToList();
+                    var nums = Regex.Matches(el.Attribute(qu.Es())?.Value ?? qu.k(), qu.Ei()).Select(m => D(m.Value)).ToList();
                     var sg = new StreamGeometry();
                     using (var ctx = sg.Open())
                     {
                         for (int i = 0; i + 1 < nums.Count; i += 2)
                         {
                             var p = new Point(nums[i], nums[i + 1]);
-                            if (i == 0) ctx.BeginFigure(p, true, t == KaInit.EO());
+                            if (i == 0) ctx.BeginFigure(p, true, t == qu.EO());
                             else ctx.LineTo(p, true, false);
                         }
                     }
                     geo = sg;
                 }
-                else if (t == KaInit.Em()) { geo = new StreamGeometry(); using (var ctx = ((StreamGeometry)geo).Open()) { ctx.BeginFigure(new Point(A(el, KaInit.ET()), A(el, KaInit.Et())), false, false); ctx.LineTo(new Point(A(el, KaInit.EU()), A(el, KaInit.Eu())), true, false); } }
+                else if (t == qu.Em()) { geo = new StreamGeometry(); using (var ctx = ((StreamGeometry)geo).Open()) { ctx.BeginFigure(new Point(A(el, qu.ET()), A(el, qu.Et())), false, false); ctx.LineTo(new Point(A(el, qu.EU()), A(el, qu.Eu())), true, false); } }
             }
             catch { geo = null; }
             if (geo == null) continue;
@@ -218,29 +219,29 @@ public static class Importers
     static double A(XElement e, string a) => double.TryParse(e.Attribute(a)?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
     /// <summary>
     /// Walks up from the element through its ancestors, taking fill or the value captured from
-    /// style; the first value other than KaInit.aW() and KaInit.Ew() wins, a fill equal to
-    /// KaInit.aW() tries that element's KaInit.EX() attribute, and KaInit.Ex() is returned when
+    /// style; the first value other than qu.aW() and qu.Ew() wins, a fill equal to
+    /// qu.aW() tries that element's qu.EX() attribute, and qu.Ex() is returned when
     /// nothing qualifies.
     /// </summary>
     static string FillOf(XElement el)
     {
         for (var e = el; e != null; e = e.Parent)
         {
-            var fill = e.Attribute(KaInit.EV())?.Value;
+            var fill = e.Attribute(qu.EV())?.Value;
             if (fill == null)
             {
-                var style = e.Attribute(KaInit.Ev())?.Value;
-                var m = style == null ? null : Regex.Match(style, KaInit.EW());
+                var style = e.Attribute(qu.Ev())?.Value;
+                var m = style == null ? null : Regex.Match(style, qu.EW());
                 if (m != null && m.Success) fill = m.Groups[1].Value.Trim();
             }
-            if (fill != null && fill != KaInit.aW() && fill != KaInit.Ew()) return fill;
-            if (fill == KaInit.aW())
+            if (fill != null && fill != qu.aW() && fill != qu.Ew()) return fill;
+            if (fill == qu.aW())
             {
-                var sc = e.Attribute(KaInit.EX())?.Value;
-                if (sc != null && sc != KaInit.aW()) return sc;
+                var sc = e.Attribute(qu.EX())?.Value;
+                if (sc != null && sc != qu.aW()) return sc;
             }
         }
-        return KaInit.Ex();
+        return qu.Ex();
     }
 
     /// <summary>
@@ -251,15 +252,15 @@ public static class Importers
     static double? ParseLen(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return null;
-        var m = Regex.Match(s.Trim(), KaInit.EY());
+        var m = Regex.Match(s.Trim(), qu.EY());
         if (!m.Success) return null;
         double v = D(m.Groups[1].Value);
         string unit = m.Groups[2].Value;
-        if (unit == KaInit.br()) return v;
-        if (unit == KaInit.Ey()) return v * 10;
-        if (unit == KaInit.EZ()) return v * 25.4;
-        if (unit == KaInit.Ez()) return v * 25.4 / 72;
-        if (unit == "" || unit == KaInit.eA()) return v * 25.4 / 96;
+        if (unit == qu.br()) return v;
+        if (unit == qu.Ey()) return v * 10;
+        if (unit == qu.EZ()) return v * 25.4;
+        if (unit == qu.Ez()) return v * 25.4 / 72;
+        if (unit == "" || unit == qu.eA()) return v * 25.4 / 96;
         return null;
     }
 }

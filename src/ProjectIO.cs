@@ -12,6 +12,7 @@ using System.Text.Json;
 using SPoint = System.Windows.Point;
 using SRect = System.Windows.Rect;
 using System.Windows.Media.Imaging;
+using ka;
 
 namespace SimpleSignman;
 
@@ -32,8 +33,8 @@ public sealed class ShapeDto
 }
 public sealed class LayerDto
 {
-    public string Name { get; set; } = KaInit.k();
-    public string Color { get; set; } = KaInit.Ex();
+    public string Name { get; set; } = qu.k();
+    public string Color { get; set; } = qu.Ex();
     public bool Visible { get; set; } = true;
     public bool Cut { get; set; } = true;
     public int Speed { get; set; }
@@ -96,7 +97,7 @@ public static class ProjectIO
     {
         // A file holding only the JSON literal null is rejected here; malformed JSON throws from
         // the serializer instead.
-        var d = JsonSerializer.Deserialize<ProjectDto>(File.ReadAllText(path)) ?? throw new InvalidDataException(KaInit.ea());
+        var d = JsonSerializer.Deserialize<ProjectDto>(File.ReadAllText(path)) ?? throw new InvalidDataException(qu.ea());
         var doc = new Doc { Width = d.Width, Height = d.Height };
         foreach (var ld in d.Layers)
         {
@@ -105,7 +106,7 @@ public static class ProjectIO
             {
                 // A Group that is not a valid GUID throws and aborts the load.
                 var s = new Shape { Group = sd.Group == null ? Guid.Empty : Guid.Parse(sd.Group) };
-                if (sd.Text != null) s.Text = new TextInfo { Text = sd.Text, Font = sd.Font ?? KaInit.z(), Size = sd.Size, Bold = sd.Bold, Italic = sd.Italic };
+                if (sd.Text != null) s.Text = new TextInfo { Text = sd.Text, Font = sd.Font ?? qu.z(), Size = sd.Size, Bold = sd.Bold, Italic = sd.Italic };
                 foreach (var cd in sd.C)
                 {
                     var c = new Contour { Closed = cd.Closed };
@@ -137,20 +138,20 @@ public static class ProjectIO
 /// </summary>
 public sealed class AppSettings
 {
-    public string Port { get; set; } = KaInit.k();
+    public string Port { get; set; } = qu.k();
     public int Baud { get; set; } = 9600;
     public int DataBits { get; set; } = 8;
-    public string Parity { get; set; } = KaInit.cw();
-    public string StopBits { get; set; } = KaInit.eC();
-    public string Handshake { get; set; } = KaInit.cw();
+    public string Parity { get; set; } = qu.cw();
+    public string StopBits { get; set; } = qu.eC();
+    public string Handshake { get; set; } = qu.cw();
     public bool Name83 { get; set; } = true;
     public double UnitsPerMm { get; set; } = 40;  // HPGL units per mm
     public int Rotate { get; set; } = 270;  // rotation applied on export
     public bool Mirror { get; set; }
     public double VinylWidth { get; set; } = 300; // vinyl width (mm)
-    public string UpdateFeed { get; set; } = KaInit.k();  // update feed URL
+    public string UpdateFeed { get; set; } = qu.k();  // update feed URL
     public bool AutoUpdate { get; set; } = true;          // check on launch
-    public string BannerPath { get; set; } = KaInit.k();
+    public string BannerPath { get; set; } = qu.k();
     public double WeedMargin { get; set; } = 5;             // weed box margin (mm)
     public double PageW { get; set; } = 420;
     public double PageH { get; set; } = 297;
@@ -162,7 +163,7 @@ public sealed class AppSettings
     public bool FlipY { get; set; }                 // vertical mirror on export
     public bool WeedBox { get; set; }               // generate bounding box for weeding
     public bool SharePlotter { get; set; }
-    static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), KaInit.eB(), KaInit.eb());
+    static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), qu.eB(), qu.eb());
     public static AppSettings Load()
     {
         try
