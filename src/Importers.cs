@@ -24,7 +24,7 @@ public static class Importers
     /// Uses the invariant culture so a dot is always the decimal separator; unparseable text throws
     /// and aborts the import.
     /// </summary>
-    static double D(string s) => double.Parse(s, CultureInfo.InvariantCulture);
+    static double ParseNum(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
     // ─── HPGL → Layer ───────────────────────────────────────────
     public static List<Layer> ImportPlt(string path, double unitsPerMm, out double width, out double height)
@@ -48,7 +48,7 @@ public static class Importers
             var c = rawCmd.Trim();
             if (c.Length < 2) continue;
             var op = c[..2].ToUpperInvariant();
-            var args = Regex.Matches(c[2..], qu.Ei()).Select(m => D(m.Value)).ToList();
+            var args = Regex.Matches(c[2..], qu.Ei()).Select(m => ParseNum(m.Value)).ToList();
 
             if (op == qu.Ds())
             {
@@ -126,7 +126,7 @@ public static class Importers
         {
             // Only a viewBox of exactly four numbers counts; its third and fourth give the
             // user-space size.
-            var n = Regex.Matches(vb, qu.Ei()).Select(m => D(m.Value)).ToArray();
+            var n = Regex.Matches(vb, qu.Ei()).Select(m => ParseNum(m.Value)).ToArray();
             if (n.Length == 4) { vbW = n[2]; vbH = n[3]; }
         }
         double? wPx = ParseLen(root.Attribute(qu.Ek())?.Value);
@@ -151,13 +151,13 @@ public static class Importers
             try
             {
                 if (t == qu.El()) geo = Geometry.Parse(el.Attribute(qu.EP())?.Value ?? qu.k());
-                else if (t == qu.EM()) geo = new RectangleGeometry(new Rect(A(el, qu.J()), A(el, qu.Ep()), A(el, qu.Ek()), A(el, qu.EL())));
-                else if (t == qu.EN()) geo = new EllipseGeometry(new Point(A(el, qu.EQ()), A(el, qu.Eq())), A(el, qu.ER()), A(el, qu.ER()));
-                else if (t == qu.En()) geo = new EllipseGeometry(new Point(A(el, qu.EQ()), A(el, qu.Eq())), A(el, qu.Er()), A(el, qu.ES()));
+                else if (t == qu.EM()) geo = new RectangleGeometry(new Rect(NumAttr(el, qu.J()), NumAttr(el, qu.Ep()), NumAttr(el, qu.Ek()), NumAttr(el, qu.EL())));
+                else if (t == qu.EN()) geo = new EllipseGeometry(new Point(NumAttr(el, qu.EQ()), NumAttr(el, qu.Eq())), NumAttr(el, qu.ER()), NumAttr(el, qu.ER()));
+                else if (t == qu.En()) geo = new EllipseGeometry(new Point(NumAttr(el, qu.EQ()), NumAttr(el, qu.Eq())), NumAttr(el, qu.Er()), NumAttr(el, qu.ES()));
                 else if (t == qu.Eo() || t == qu.EO())
                 {
                     // The figure is closed only for the second of the two element names.
-                    var nums = Regex.Matches(el.Attribute(qu.Es())?.Value ?? qu.k(), qu.Ei()).Select(m => D(m.Value)).ToList();
+                    var nums = Regex.Matches(el.Attribute(qu.Es())?.Value ?? qu.k(), qu.Ei()).Select(m => ParseNum(m.Value)).ToList();
                     var sg = new StreamGeometry();
                     using (var ctx = sg.Open())
                     {
@@ -170,7 +170,7 @@ public static class Importers
                     }
                     geo = sg;
                 }
-                else if (t == qu.Em()) { geo = new StreamGeometry(); using (var ctx = ((StreamGeometry)geo).Open()) { ctx.BeginFigure(new Point(A(el, qu.ET()), A(el, qu.Et())), false, false); ctx.LineTo(new Point(A(el, qu.EU()), A(el, qu.Eu())), true, false); } }
+                else if (t == qu.Em()) { geo = new StreamGeometry(); using (var ctx = ((StreamGeometry)geo).Open()) { ctx.BeginFigure(new Point(NumAttr(el, qu.ET()), NumAttr(el, qu.Et())), false, false); ctx.LineTo(new Point(NumAttr(el, qu.EU()), NumAttr(el, qu.Eu())), true, false); } }
             }
             catch { geo = null; }
             if (geo == null) continue;
@@ -216,7 +216,7 @@ public static class Importers
     /// <summary>
     /// Missing or non-numeric attributes read as 0.
     /// </summary>
-    static double A(XElement e, string a) => double.TryParse(e.Attribute(a)?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+    static double NumAttr(XElement e, string a) => double.TryParse(e.Attribute(a)?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
     /// <summary>
     /// Walks up from the element through its ancestors, taking fill or the value captured from
     /// style; the first value other than qu.aW() and qu.Ew() wins, a fill equal to
@@ -254,7 +254,7 @@ public static class Importers
         if (string.IsNullOrWhiteSpace(s)) return null;
         var m = Regex.Match(s.Trim(), qu.EY());
         if (!m.Success) return null;
-        double v = D(m.Groups[1].Value);
+        double v = ParseNum(m.Groups[1].Value);
         string unit = m.Groups[2].Value;
         if (unit == qu.br()) return v;
         if (unit == qu.Ey()) return v * 10;

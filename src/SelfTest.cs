@@ -104,17 +104,17 @@ public static class SelfTest
         L(Loc.f("T8", joined.Count, joined.Sum(s => s.Contours.Count - 1)));
 
         // extra drawing callback: a thick vertical line across a rectangle
-        var line = ShapeFactory.Rect(0, 0, 100, 50);
+        var rect = ShapeFactory.Rect(0, 0, 100, 50);
         // The callback draws a 10-wide black line at x = 50 from y = -5 to 55, overhanging the
         // 50-high rectangle on both sides so it crosses it fully. T9 then lists the width of each
         // resulting shape.
-        var dashed = Raster.Process(new[] { line }, 0, false,
+        var split = Raster.Process(new[] { rect }, 0, false,
             dc => {
                 var g = new StreamGeometry();
                 using (var ctx = g.Open()) { ctx.BeginFigure(new Point(50, -5), false, false); ctx.LineTo(new Point(50, 55), true, false); }
                 dc.DrawGeometry(null, new Pen(Brushes.Black, 10), g);
             });
-        L(Loc.f("T9", dashed.Count, string.Join(Loc.s("T9sep"), dashed.Select(s => s.Bounds.Width.ToString(Loc.s("Fmt1"))))));
+        L(Loc.f("T9", split.Count, string.Join(Loc.s("T9sep"), split.Select(s => s.Bounds.Width.ToString(Loc.s("Fmt1"))))));
 
         // plan + HPGL/DXF/SVG/EPS/PDF/GPGL
         var opts = new ExportOptions { Overcut = 1 };
@@ -160,8 +160,8 @@ public static class SelfTest
         var kp0 = CutPlanner.Plan(km, new ExportOptions())[0].Item2[0];
         L(Loc.f("T16", kp0.Pts.Count, kp0.PreMove.HasValue ? " +tool-down" : ""));
 
-        var mergeL = ShapeFactory.Ellipse(0, 0, 30, 30);
-        L(Loc.f("T17", mergeL.Contours[0].Pts.Count));
+        var ellipse = ShapeFactory.Ellipse(0, 0, 30, 30);
+        L(Loc.f("T17", ellipse.Contours[0].Pts.Count));
 
         // 300px circle of radius 100, traced as polygon and smoothed
         var circMask = new bool[300 * 300];
@@ -183,14 +183,14 @@ public static class SelfTest
             smooth.Contours[0].Pts.Count, Dev(smooth), MaxSeg(smooth)));
 
         // plotter orientation for all 4 rotations
-        var svgDoc = new Doc { Width = 300, Height = 100 };
+        var rotDoc = new Doc { Width = 300, Height = 100 };
         // Maps the document's opposite corners for each rotation. The absolute differences show
         // which plotter axis receives the 300 side and which the 100 side.
         foreach (int r in new[] { 0, 90, 180, 270 })
         {
             var o = new ExportOptions { Rotate = r };
-            var a0 = CutPlanner.ToPlotter(new Point(0, 0), svgDoc, o);
-            var a1 = CutPlanner.ToPlotter(new Point(300, 100), svgDoc, o);
+            var a0 = CutPlanner.ToPlotter(new Point(0, 0), rotDoc, o);
+            var a1 = CutPlanner.ToPlotter(new Point(300, 100), rotDoc, o);
             L(Loc.f("T20", r, a0.X, a0.Y, a1.X, a1.Y, Math.Abs(a1.X - a0.X), Math.Abs(a1.Y - a0.Y)));
         }
 
@@ -329,7 +329,7 @@ public static class SelfTest
         // those same payload bytes.
         string Tok(string pc, string? exp) {
             var pay = Encoding.UTF8.GetBytes(Loc.f("LicPayload", pc, exp != null ? Loc.s("LicExpPrefix") + exp + Loc.s("LicExpPrefix") : Loc.s("LicExpNull")));
-            return Tg(pay) + Loc.s("LicSep") + Tg(ec.SignData(pay, System.Security.Cryptography.HashAlgorithmName.SHA256));
+            return Base64Url(pay) + Loc.s("LicSep") + Base64Url(ec.SignData(pay, System.Security.Cryptography.HashAlgorithmName.SHA256));
         }
         // Writes the seen record protected for the current user with extra entropy, then loads a
         // Licence whose clock always returns at. Returns whether a current licence resulted.
@@ -349,7 +349,7 @@ public static class SelfTest
         // Keeps the second dot-separated part of the real token and pairs it with a different
         // payload, so the signature check must reject it.
         var forged = tok.Split('.')[1] is { } mid
-            ? Tg(Encoding.UTF8.GetBytes(Loc.s("LicForgedPayload"))) + Loc.s("LicSep") + mid : "";
+            ? Base64Url(Encoding.UTF8.GetBytes(Loc.s("LicForgedPayload"))) + Loc.s("LicSep") + mid : "";
         L(Loc.s("T36") + (A.a.A(forged, pub) == null ? Loc.s("LicFail") : Loc.s("LicPass")));
         // The cases in order are: same machine a day later; another machine; fifteen days later; a
         // token with an expiry, checked three days later; a day before t; a clock behind the seen
@@ -373,5 +373,5 @@ public static class SelfTest
     /// <summary>
     /// Base64url without padding. For example, bytes FB FF become "+/8=" in base64, then "-_8".
     /// </summary>
-    internal static string Tg(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    internal static string Base64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }
