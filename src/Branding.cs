@@ -17,12 +17,9 @@ namespace SimpleSignman
         /// <summary>The folder under the temp path that holds the program's own temp files.</summary>
         public const string Slug = "SimpleSignman";
 
-        /// <summary>
-        /// Shared palette for the icon and logo; the values are fixed and go by the names given
-        /// here.
-        /// </summary>
-        static readonly System.Windows.Media.Color Navy = System.Windows.Media.Color.FromRgb(0x4B, 0x0E, 0x9A);
-        static readonly System.Windows.Media.Color Orange = System.Windows.Media.Color.FromRgb(0xFF, 0xF2, 0x00);
+        /// <summary>Shared palette for the icon and logo.</summary>
+        static readonly System.Windows.Media.Color Indigo = System.Windows.Media.Color.FromRgb(0x4B, 0x0E, 0x9A);
+        static readonly System.Windows.Media.Color Yellow = System.Windows.Media.Color.FromRgb(0xFF, 0xF2, 0x00);
         static readonly System.Windows.Media.Color Pink = System.Windows.Media.Color.FromRgb(0xFF, 0x2D, 0x95);
         static readonly System.Windows.Media.Color Green = System.Windows.Media.Color.FromRgb(0x39, 0xFF, 0x14);
         static readonly System.Windows.Media.Color Purple = System.Windows.Media.Color.FromRgb(0x7B, 0x2F, 0xF7);
@@ -59,10 +56,10 @@ namespace SimpleSignman
             Tri(dc, new System.Windows.Media.SolidColorBrush(Green), new System.Windows.Point(8, 8), new System.Windows.Point(120, 8), new System.Windows.Point(8, 120));
             // Drawn after the larger triangle, so this smaller one sits on top of it in the same
             // corner.
-            Tri(dc, new System.Windows.Media.SolidColorBrush(Orange), new System.Windows.Point(8, 8), new System.Windows.Point(70, 8), new System.Windows.Point(8, 70));
+            Tri(dc, new System.Windows.Media.SolidColorBrush(Yellow), new System.Windows.Point(8, 8), new System.Windows.Point(70, 8), new System.Windows.Point(8, 70));
             dc.Pop();
             // Card
-            dc.DrawRoundedRectangle(System.Windows.Media.Brushes.White, new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(Navy), 6), new System.Windows.Rect(36, 56, 184, 132), 18, 18);
+            dc.DrawRoundedRectangle(System.Windows.Media.Brushes.White, new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(Indigo), 6), new System.Windows.Rect(36, 56, 184, 132), 18, 18);
             // Dashed border
             var dash = new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(Pink), 7)
             { DashStyle = new System.Windows.Media.DashStyle(new double[] { 2.2, 1.7 }, 0), StartLineCap = System.Windows.Media.PenLineCap.Round, EndLineCap = System.Windows.Media.PenLineCap.Round, DashCap = System.Windows.Media.PenLineCap.Round, LineJoin = System.Windows.Media.PenLineJoin.Round };
@@ -76,14 +73,14 @@ namespace SimpleSignman
             // on (128,122), and this one sits 6 right and 6 lower than the main text, which is
             // lifted by 2.
             dc.DrawText(ftOut, new System.Windows.Point(128 - ftOut.Width / 2 + 6, 122 - ftOut.Height / 2 + 4));
-            var ft = new System.Windows.Media.FormattedText(ka.qu.bo(), System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, tf, 108, new System.Windows.Media.SolidColorBrush(Navy), 1.0);
+            var ft = new System.Windows.Media.FormattedText(ka.qu.bo(), System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, tf, 108, new System.Windows.Media.SolidColorBrush(Indigo), 1.0);
             dc.DrawText(ft, new System.Windows.Point(128 - ft.Width / 2, 122 - ft.Height / 2 - 2));
             // Arrow
             var arrow = new System.Windows.Media.StreamGeometry();
             // The three points close into a filled triangle that reaches past the card's
             // lower-right corner.
             using (var ctx = arrow.Open()) { ctx.BeginFigure(new System.Windows.Point(176, 164), true, true); ctx.LineTo(new System.Windows.Point(242, 146), true, true); ctx.LineTo(new System.Windows.Point(206, 232), true, true); }
-            dc.DrawGeometry(new System.Windows.Media.SolidColorBrush(Orange), new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(Navy), 6) { LineJoin = System.Windows.Media.PenLineJoin.Round }, arrow);
+            dc.DrawGeometry(new System.Windows.Media.SolidColorBrush(Yellow), new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(Indigo), 6) { LineJoin = System.Windows.Media.PenLineJoin.Round }, arrow);
             // A semi-transparent white stroke (alpha 190) laid across the arrow after it is
             // filled, so it shows on top.
             dc.DrawLine(new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(190, 255, 255, 255)), 4) { StartLineCap = System.Windows.Media.PenLineCap.Round, EndLineCap = System.Windows.Media.PenLineCap.Round }, new System.Windows.Point(194, 172), new System.Windows.Point(212, 209));
@@ -132,12 +129,12 @@ namespace SimpleSignman
                 dc.PushTransform(new System.Windows.Media.ScaleTransform(400.0 / 256.0, 400.0 / 256.0));
                 DrawIcon(dc);
                 dc.Pop();
-                var title = new System.Windows.Media.FormattedText(ka.qu.FM(), System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily(ka.qu.C()), System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal), 118, new System.Windows.Media.SolidColorBrush(Navy), 1.0);
+                var title = new System.Windows.Media.FormattedText(ka.qu.FM(), System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily(ka.qu.C()), System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal), 118, new System.Windows.Media.SolidColorBrush(Indigo), 1.0);
                 dc.DrawText(title, new System.Windows.Point(460, 82));
                 var sub = new System.Windows.Media.FormattedText(ka.qu.hV(), System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(ka.qu.C()), 52, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(90, 107, 128)), 1.0);
                 dc.DrawText(sub, new System.Windows.Point(466, 232));
                 // A short 150-by-8 bar placed under the subtitle.
-                dc.DrawRectangle(new System.Windows.Media.SolidColorBrush(Orange), null, new System.Windows.Rect(466, 332, 150, 8));
+                dc.DrawRectangle(new System.Windows.Media.SolidColorBrush(Yellow), null, new System.Windows.Rect(466, 332, 150, 8));
             }, 420);
         }
 
