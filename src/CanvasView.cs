@@ -134,7 +134,6 @@ public sealed class CanvasView : FrameworkElement
     /// </summary>
     private readonly List<Point> eraseStroke = new();
 
-    private SourceImage? bmpFor;
     /// <summary>
     /// Compared by reference with img.Bgra, so assigning a new pixel array triggers a rebuild and
     /// editing the old array in place does not.
@@ -500,7 +499,7 @@ public sealed class CanvasView : FrameworkElement
         {
             // Rebuilds the bitmap when none is cached yet or when the pixel array reference
             // changed.
-            if (bmp == null || bmpKey != img.Bgra) { bmp = ImageOps.ToBitmap(img); bmpKey = img.Bgra; bmpFor = img; }
+            if (bmp == null || bmpKey != img.Bgra) { bmp = ImageOps.ToBitmap(img); bmpKey = img.Bgra; }
             // The checker behind the image shows through its transparent pixels.
             dc.DrawRectangle(Checker, null, img.Place);   // transparency showing through
             dc.DrawImage(bmp, img.Place);
@@ -603,7 +602,7 @@ public sealed class CanvasView : FrameworkElement
         {
             var hint = new FormattedText(Lang.T("hintEmpty"), CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                 new Typeface(Lang.Font()), 16, new SolidColorBrush(Color.FromRgb(110, 120, 135)), 1.0) { TextAlignment = TextAlignment.Center };
-            dc.DrawText(hint, new Point(pan.X + Doc.Width * zoom / 2 - hint.Width / 2 + hint.Width / 2 - 0, pan.Y + Doc.Height * zoom / 2 - hint.Height / 2));
+            dc.DrawText(hint, new Point(pan.X + Doc.Width * zoom / 2, pan.Y + Doc.Height * zoom / 2 - hint.Height / 2));
         }
     }
 
