@@ -7,8 +7,6 @@
  * both closing buttons end in Apply, which saves through Commit. The cts field is non-null only
  * while a scan runs; a second Find click or closing the window cancels it.
  */
-using System.Collections.Frozen;
-using System.Collections.Immutable;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -16,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using Point = System.Windows.Point;
@@ -139,9 +136,9 @@ public sealed class PlotterWindow : Window
         Grid.SetRow(row2, 4); panel.Children.Add(row2);
 
         var buttons = new DockPanel { Margin = new Thickness(0, 14, 0, 0), LastChildFill = false };
-        var nohome = new Button { Content = "No cutter shows", MinWidth = 110, Height = 30,
+        var noCutter = new Button { Content = "No cutter shows", MinWidth = 110, Height = 30,
             Padding = new Thickness(10, 0, 10, 0) };
-        nohome.Click += (_, _) => Dialogs.PortSetupGuide(this);
+        noCutter.Click += (_, _) => Dialogs.PortSetupGuide(this);
         var website = new Button { Content = "More about this", MinWidth = 110, Height = 30,
             Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(10, 0, 10, 0),
             ToolTip = "Opens the help page in your browser" };
@@ -154,10 +151,10 @@ public sealed class PlotterWindow : Window
         };
         var cancel = new Button { Content = "Cancel", MinWidth = 80, Height = 30, IsCancel = true };
         // With LastChildFill off, cancel is docked first at the far right and use lands just to
-        // its left, while nohome and website stack from the left edge.
-        DockPanel.SetDock(nohome, Dock.Left); DockPanel.SetDock(website, Dock.Left);
+        // its left, while noCutter and website stack from the left edge.
+        DockPanel.SetDock(noCutter, Dock.Left); DockPanel.SetDock(website, Dock.Left);
         DockPanel.SetDock(cancel, Dock.Right); DockPanel.SetDock(use, Dock.Right);
-        buttons.Children.Add(nohome); buttons.Children.Add(website);
+        buttons.Children.Add(noCutter); buttons.Children.Add(website);
         buttons.Children.Add(cancel); buttons.Children.Add(use);
         Grid.SetRow(buttons, 5); panel.Children.Add(buttons);
 
@@ -192,7 +189,7 @@ public sealed class PlotterWindow : Window
             FontSize = 15, VerticalAlignment = VerticalAlignment.Top });
 
         var body = new StackPanel();
-        body.Children.Add(new TextBlock { Text = text, Foreground = colour == Info ? Info : colour,
+        body.Children.Add(new TextBlock { Text = text, Foreground = colour,
             TextWrapping = TextWrapping.Wrap, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal });
         if (detail != null) body.Children.Add(new TextBlock { Text = detail, Foreground = Info,
             TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 2, 0, 0) });

@@ -1,7 +1,6 @@
 /*
  * Declares the Tool choices; with no explicit values, Select is 0 and Pan is 8.
  */
-using System.Numerics;
 
 namespace SimpleSignman;
 
