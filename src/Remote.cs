@@ -209,11 +209,9 @@ public sealed class RemoteServer(RemoteStore store, RemotePeer me) : IDisposable
                         // check below compares against it as well as the PcId.
                         theirCert = Wire.CertId(tls.RemoteCertificate!);
 
-                        var her = await Wire.Read(tls, quick.Token);
-
                         // The sender's id and name are checked before they are used;
                         // a name that doesn't fit is replaced.
-                        hello = her;
+                        hello = await Wire.Read(tls, quick.Token);
                         // A session whose first message isn't a hello, or whose id is empty or
                         // longer than 128 characters, closes without any reply.
                         if (hello.T != "hello" || hello.PcId is not { Length: > 0 and <= 128 }) return;
@@ -252,7 +250,7 @@ public sealed class RemoteServer(RemoteStore store, RemotePeer me) : IDisposable
                         // give the closing "done" a moment to leave before the socket does
                         await Task.Delay(200, stop.Token);
                     }
-                    finally { if (tls is not null) await tls.DisposeAsync(); }
+                    finally { await tls.DisposeAsync(); }
                 }
             }
         }
@@ -665,8 +663,8 @@ public sealed class RemoteClient(RemoteStore store, RemotePeer me)
             // A progress message with a negative or out-of-range index, or with no state, is
             // ignored instead of being passed on.
             if (said.T == "j" && said.Job is ({ } i and >= 0) && i < jobs.Count
-                              && said.Data is { } who)
-                progress(i, who, said.Text);
+                              && said.Data is { } state)
+                progress(i, state, said.Text);
         }
     }
 }

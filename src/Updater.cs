@@ -67,8 +67,7 @@ namespace SimpleSignman
             info.Manifest = loc;
             if (!Version.TryParse(info.Version, out Version? v))
                 throw new InvalidDataException("Update manifest has no valid version.");
-            var cur = Current;
-            return new Version(v.Major, v.Minor, Math.Max(0, v.Build)) > cur ? info : null;
+            return new Version(v.Major, v.Minor, Math.Max(0, v.Build)) > Current ? info : null;
         }
 
         // Downloads the installer to a temp folder, reporting percent-complete.
@@ -91,13 +90,13 @@ namespace SimpleSignman
                 resp.EnsureSuccessStatusCode();
                 long total = resp.Content.Headers.ContentLength ?? -1;
                 await using Stream net = await resp.Content.ReadAsStreamAsync();
-                await using (var out_ = File.Create(file))
+                await using (var output = File.Create(file))
                 {
                     var buf = new byte[81920];
                     long read = 0; int n;
                     while ((n = await net.ReadAsync(buf)) > 0)
                     {
-                        await out_.WriteAsync(buf.AsMemory(0, n));
+                        await output.WriteAsync(buf.AsMemory(0, n));
                         read += n;
                         if (total > 0) progress((int)(read * 100 / total));
                     }
