@@ -20,12 +20,6 @@ namespace SimpleSignman;
 /// <summary>Logic for preparing vector data for cutting: sorting by proximity to minimize head travel, overcut, blade offset.</summary>
 public static class CutPlanner
 {
-    /// <summary>
-    /// Formats with the invariant culture, so the decimal separator never follows the user's
-    /// locale.
-    /// </summary>
-    private static string F(double v) => v.ToString(qu.Dr(), System.Globalization.CultureInfo.InvariantCulture);
-
     /// <summary>Plotter coordinate (Y to the typical GP-GL origin, bottom-left) from screen coordinates.</summary>
     public static Point ToPlotter(Point p, Doc d, ExportOptions o)
     {
@@ -175,7 +169,7 @@ public static class CutPlanner
     /// <summary>Builds the cutting plan: visible layers, nearest-neighbor shape ordering, overcut and blade compensation.</summary>
     /// <param name="cutLayersOnly">true = only "cut" layers; false = all visible layers.</param>
     public static List<(Layer L, List<Contour> C)> Plan(Doc doc, ExportOptions o, bool cutLayersOnly = true,
-        System.Collections.Generic.ICollection<Shape>? only = null)
+        ICollection<Shape>? only = null)
     {
         var res = new List<(Layer L, List<Contour> C)>();
         foreach (var L in doc.Layers)
@@ -453,7 +447,7 @@ public static class CutPlanner
             sb.Append(qu.dM()).Append(System.Security.SecurityElement.Escape(L.Name)).Append(qu.dm()).Append(Palette.Hex(L.Color)).Append(qu.dN());
             foreach (var s in L.Shapes)
             {
-                var d = new System.Text.StringBuilder();
+                var d = new StringBuilder();
                 bool open = false;
                 foreach (var c in s.Contours)
                 {
